@@ -3,6 +3,14 @@ namespace KanalEigenueberwachung.Data;
 public record EinfachZeile(int Dn, double Da);
 
 /// <summary>
+/// Stahlbeton-Glockenmuffenrohr: Außen-Ø Da, Wandstärke S, Muffen-Außen-Ø (mm),
+/// Baulänge L (m), Muffentiefe T2 (mm), Gesamtlänge (m), Gewicht (kg/m).
+/// </summary>
+public record StahlbetonZeile(int Dn, double Da, double S, double MuffeDa, double L, double T2, double Gesamtlaenge, double Gewicht);
+
+public record SnZeile(int Dn, string Klasse, double Innen);
+
+/// <summary>
 /// Tabellen für Stahlbeton, Beton Robust sowie die Kunststoff-Rohrarten
 /// mit ihren Reihen SN 8/10/12/16.
 /// </summary>

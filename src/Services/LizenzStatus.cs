@@ -1,5 +1,7 @@
 namespace KanalEigenueberwachung.Services;
 
+public enum LizenzAmpel { Gruen, Gelb, Rot }
+
 /// <summary>
 /// Result of a licence check; RestTage is null when no day count applies.
 /// </summary>

@@ -1,5 +1,7 @@
 namespace KanalEigenueberwachung.Services;
 
+public enum VerifyStatus { Valid, Invalid, Unreachable }
+
 public record VerifyResponse(bool Valid, string? Reason, string? KeyType, string? ExpiresAt);
 
 public class VerifyResult
