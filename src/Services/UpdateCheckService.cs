@@ -13,7 +13,7 @@ namespace KanalEigenueberwachung.Services;
 /// </summary>
 public static class UpdateCheckService
 {
-    private const string ServerBaseUrl = "https://lizenzserver.example";
+    private static string ServerBaseUrl => Environment.GetEnvironmentVariable("KANAL_UPDATE_SERVER") ?? "https://lizenzserver.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(6) };
     private static readonly HttpClient DownloadHttp = new() { Timeout = TimeSpan.FromMinutes(30) };
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
