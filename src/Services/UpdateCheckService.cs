@@ -52,13 +52,15 @@ public static class UpdateCheckService
 
     /// <summary>
     /// Lädt die in <paramref name="info"/> angegebene Update-Datei in den
-    /// Temp-Ordner herunter, prüft die Prüfsumme (sofern geliefert) und
+    /// Temp-Ordner herunter, prüft die Prüfsumme (ohne sie bricht es ab) und
     /// startet anschließend das Installationsprogramm.
     /// </summary>
     public static async Task<UpdateInstallResult> DownloadAndInstallUpdateAsync(UpdateInfo info)
     {
         if (string.IsNullOrWhiteSpace(info.DownloadUrl) || string.IsNullOrWhiteSpace(info.FileName))
             return UpdateInstallResult.Fail("Der Server hat keinen gültigen Download-Link geliefert.");
+        if (string.IsNullOrWhiteSpace(info.Sha256))
+            return UpdateInstallResult.Fail("Der Server hat keine Prüfsumme geliefert. Das Update wurde sicherheitshalber abgebrochen.");
 
         var fileName = Path.GetFileName(info.FileName);
         if (string.IsNullOrWhiteSpace(fileName) || fileName is "." or "..")

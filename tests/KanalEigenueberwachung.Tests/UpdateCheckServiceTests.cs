@@ -31,7 +31,7 @@ public class UpdateCheckServiceTests
     }
 
     [Fact]
-    public async Task DownloadAndInstallUpdateAsync_RefusesAWrongChecksumOrAMissingLink()
+    public async Task DownloadAndInstallUpdateAsync_RefusesAWrongOrMissingChecksumOrAMissingLink()
     {
         var fileName = $"Setup-{Guid.NewGuid():N}.exe";
         await using var server = await StarteServer("99.0.0", fileName);
@@ -41,6 +41,10 @@ public class UpdateCheckServiceTests
         Assert.False(falsch.Success);
         Assert.Contains("Prüfsumme", falsch.ErrorMessage);
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), fileName)));
+
+        var ohnePruefsumme = await UpdateCheckService.DownloadAndInstallUpdateAsync(info with { Sha256 = null });
+        Assert.False(ohnePruefsumme.Success);
+        Assert.Contains("Prüfsumme", ohnePruefsumme.ErrorMessage);
 
         var ohneLink = await UpdateCheckService.DownloadAndInstallUpdateAsync(info with { DownloadUrl = null });
         Assert.False(ohneLink.Success);
