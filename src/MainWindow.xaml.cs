@@ -587,6 +587,14 @@ public partial class MainWindow : Window
     private void DokumentErstellenButton_Click(object sender, RoutedEventArgs e)
     {
         var aktuell = SammleAktuelleDaten();
+        // In review mode the form shows a saved section: its edits are written back, and the
+        // unsaved form kept at the first step back is the one that may be appended.
+        if (_pruefIndex >= 0)
+        {
+            _haltungen[_pruefIndex] = aktuell;
+            aktuell = _inArbeitHaltung ?? aktuell;
+            AktualisiereGespeicherteListe();
+        }
         var alle = new List<HaltungData>(_haltungen);
         // The form is added only if its start manhole differs from the last saved one. After a
         // save, the form's start is the previous end, so normally a new section is appended. If
