@@ -83,19 +83,16 @@ public static class UpdateCheckService
                 await source.CopyToAsync(target);
             }
 
-            if (!string.IsNullOrWhiteSpace(info.Sha256))
+            string actualHash;
+            await using (var stream = File.OpenRead(tempPath))
             {
-                string actualHash;
-                await using (var stream = File.OpenRead(tempPath))
-                {
-                    actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream))
-                        .ToLowerInvariant();
-                }
-                if (!string.Equals(actualHash, info.Sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    TryDeleteFile(tempPath);
-                    return UpdateInstallResult.Fail("Die Prüfsumme der heruntergeladenen Datei stimmt nicht überein. Das Update wurde sicherheitshalber abgebrochen.");
-                }
+                actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream))
+                    .ToLowerInvariant();
+            }
+            if (!string.Equals(actualHash, info.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                TryDeleteFile(tempPath);
+                return UpdateInstallResult.Fail("Die Prüfsumme der heruntergeladenen Datei stimmt nicht überein. Das Update wurde sicherheitshalber abgebrochen.");
             }
 
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tempPath) { UseShellExecute = true });
